@@ -1,0 +1,35 @@
+using System.IO;
+using System.Text;
+
+namespace Launcher
+{
+    public static class FileExtension
+    {
+        public static void WriteAllTextWithBackup(string path, string content)
+        {
+            // The previous file is kept as "<path>.backup", replacing any older backup.
+            string path2 = path + ".backup";
+            if (File.Exists(path))
+            {
+                if (File.Exists(path2))
+                    File.Delete(path2);
+                File.Move(path, path2);
+            }
+            byte[] bytes = Encoding.UTF8.GetBytes(content);
+            // WriteThrough asks the OS to pass writes straight to disk instead of holding them in
+            // its cache.
+            using (FileStream fileStream = File.Create(path, 4096, FileOptions.WriteThrough))
+                fileStream.Write(bytes, 0, bytes.Length);
+        }
+
+        public static void ForceCreateDirectory(string directory)
+        {
+            // A file with the directory's name would block creation, so it is removed first.
+            if (File.Exists(directory))
+                File.Delete(directory);
+            if (Directory.Exists(directory))
+                return;
+            Directory.CreateDirectory(directory);
+        }
+    }
+}

@@ -1,0 +1,141 @@
+using _belraDex.Public;
+using Core.Logger;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Diagnostics;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Launcher
+{
+    public sealed class NodeRequest
+    {
+        [JsonProperty("hw_id")]
+        public string HW_id { get; set; }
+
+        [JsonProperty("connection_id")]
+        public string Connection_id { get; set; }
+
+        [JsonProperty("pid")]
+        public int PID { get; set; }
+
+        [JsonProperty("language")]
+        public string Language { get; set; }
+    }
+
+    sealed class LoginListener
+    {
+        /// <summary>
+        /// Set on every exit path of Connect and by Cancel, so a waiting thread is always released;
+        /// loginResult stays null unless a response was parsed.
+        /// </summary>
+        public static ManualResetEvent loginDone = new(false); //initial state is false
+        public static LoginResponse2 loginResult = null;
+        const int port = 80;
+        static string hostname { get { return "node." + RestApi.BaseSiteURL; } }
+
+        CancellationTokenSource cancellationToken;
+
+        public LoginListener()
+        {
+            cancellationToken = new CancellationTokenSource();
+        }
+
+        /// <summary>
+        /// Setting loginDone as well as cancelling releases any waiter even if Connect never
+        /// reaches its own Set.
+        /// </summary>
+        public void Cancel()
+        {
+            cancellationToken.Cancel();
+            loginDone.Set();
+        }
+
+        public async Task Connect()
+        {
+            string socketRecieved = null;
+            dynamic socketResponse = null;
+            ArraySegment<byte> buffer = new(new byte[1024 * 4]);
+            System.Net.WebSockets.Managed.ClientWebSocket webSocket = new();
+
+            try
+            {
+                await webSocket.ConnectAsync(new Uri("wss://" + hostname + "/ws"), cancellationToken.Token);
+                // The first message is expected to be JSON holding connection_id, which is echoed
+                // back and also put in the login URL.
+                await webSocket.ReceiveAsync(buffer, cancellationToken.Token);
+                // The whole 4096-byte buffer is decoded, not just the received count, so the
+                // string carries trailing NUL characters after the JSON.
+                socketRecieved = Encoding.UTF8.GetString(buffer.Array);
+                socketResponse = JsonConvert.DeserializeObject(socketRecieved);
+
+                NodeRequest rs = new()
+                {
+                    Connection_id = (string)((JObject)socketResponse)["connection_id"],
+                    HW_id = Profile.Instance.HwId,
+                    PID = Process.GetCurrentProcess().Id,
+                    Language = Settings.Instance.Locale
+                };
+
+                ArraySegment<byte> encode = new(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(rs)));
+                await webSocket.SendAsync(encode, WebSocketMessageType.Text, true, cancellationToken.Token);
+            }
+            catch (Exception ex)
+            {
+                // Cancel has already set loginDone, so returning here shows no error to a user who
+                // backed out.
+                if (cancellationToken.IsCancellationRequested)
+                    return; //we've canceled
+                LogService.Instance.Warning("Error connecting wss://" + hostname + "/ws" +
+                                            ":\n\n" + ex.Message);
+                MessageBox.ShowLocalized("Error.WSSconnect", ex.Message);
+                loginDone.Set();
+                return;
+            }
+
+            if (socketResponse != null)
+            {
+                string login_url = "https://" + RestApi.BaseSiteURL + "/login?s_id=" +
+                                    ((JObject)socketResponse)["connection_id"];
+                ExternalLink.SafeOpen(login_url);
+
+                //await response from the socket now
+                try
+                {
+                    // The same 4096-byte buffer is reused; a shorter second message leaves bytes
+                    // of the first one after it in the decoded text.
+                    await webSocket.ReceiveAsync(buffer, cancellationToken.Token);
+                }
+                catch (Exception ex)
+                {
+                    if (cancellationToken.IsCancellationRequested)
+                        return; //we've canceled
+
+                    LogService.Instance.Warning("Error recieving data from websocket: " + ex.Message);
+                    MessageBox.Show("The request timed out from " + RestApi.API.Domain + ".\n\nTry again later.");
+                    loginDone.Set();
+                    return;
+                }
+
+                string socketLogin = Encoding.UTF8.GetString(buffer.Array);
+
+                try
+                {
+                    // A parse failure is only logged; loginDone is still set below, leaving
+                    // loginResult null for the waiter.
+                    loginResult = JsonConvert.DeserializeObject<LoginResponse2>(socketLogin);
+                    loginDone.Set();
+                }
+                catch (Exception ex)
+                {
+                    LogService.Instance.Warning(ex.Message);
+                }
+            }
+
+            loginDone.Set();
+        }
+    }
+}
