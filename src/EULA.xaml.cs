@@ -1,6 +1,5 @@
 using _belraDex.Public;
 using Core.Logger;
-using RestApi;
 using System;
 using System.ComponentModel;
 using System.Linq;
@@ -113,7 +112,7 @@ namespace Launcher
             NotifyPropertyChanged("EulaContent");
             try
             {
-                EulaContent = await API.GetEULA2Content(_projectId, Item.id, Lang);
+                EulaContent = await RestApi.API.GetEULA2Content(_projectId, Item.id, Lang);
             }
             catch (Exception exception)
             {
@@ -132,7 +131,7 @@ namespace Launcher
             try
             {
                 // The last argument is 1 to accept here and 0 in Decline_click.
-                response = await API.AcceptEULA2(_projectId, Item.id, EulaContent.lang, 1);
+                response = await RestApi.API.AcceptEULA2(_projectId, Item.id, EulaContent.lang, 1);
             }
             catch (Exception exception)
             {
@@ -152,7 +151,7 @@ namespace Launcher
         {
             try
             {
-                await API.AcceptEULA2(_projectId, Item.id, EulaContent.lang, 0);
+                await RestApi.API.AcceptEULA2(_projectId, Item.id, EulaContent.lang, 0);
             }
             catch (Exception exception)
             {

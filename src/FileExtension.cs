@@ -5,7 +5,7 @@ namespace Launcher
 {
     public static class FileExtension
     {
-        public static void WriteAllTextWithBackup(string path, string content)
+        public static void WriteAllTextWithBackup(this string path, string content)
         {
             // The previous file is kept as "<path>.backup", replacing any older backup.
             string path2 = path + ".backup";
@@ -22,7 +22,7 @@ namespace Launcher
                 fileStream.Write(bytes, 0, bytes.Length);
         }
 
-        public static void ForceCreateDirectory(string directory)
+        public static void ForceCreateDirectory(this string directory)
         {
             // A file with the directory's name would block creation, so it is removed first.
             if (File.Exists(directory))

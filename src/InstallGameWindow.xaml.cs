@@ -1,4 +1,3 @@
-using RestApi;
 using System.IO;
 using System.Windows;
 using System.Windows.Input;
@@ -46,7 +45,7 @@ namespace Launcher
         {
 		    // A cancel statistic for the selected product is sent before closing. The Escape key
 		    // does the same.
-		    API.StatInstallStage(ProductsList.Instance.SelectedItem.Id, "install", "cancel", "", "", -1, -1);
+		    RestApi.API.StatInstallStage(ProductsList.Instance.SelectedItem.Id, "install", "cancel", "", "", -1, -1);
 			Close();
 		}
 
@@ -54,7 +53,7 @@ namespace Launcher
         {
 			if (e.Key == Key.Escape)
 			{
-        	    API.StatInstallStage(ProductsList.Instance.SelectedItem.Id, "install", "cancel", "", "", -1, -1);
+        	    RestApi.API.StatInstallStage(ProductsList.Instance.SelectedItem.Id, "install", "cancel", "", "", -1, -1);
 				Close();
         	}
         }

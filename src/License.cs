@@ -13,7 +13,7 @@ public class License
 
     public static List<License> LicenseList = new List<License>
     {
-        new License { Name = string.Format(Resources.About_belraDex, Assembly.GetExecutingAssembly().GetName().Version.ToString()), Website = Resources.About_1CWebsite, LicenseText = Resources.About_1CLicense },
+        new License { Name = string.Format(Resources.About_1CGames, Assembly.GetExecutingAssembly().GetName().Version.ToString()), Website = Resources.About_1CWebsite, LicenseText = Resources.About_1CLicense },
         new License { Name = "DotNetZip", Website = "https://github.com/haf/DotNetZip.Semverd", LicenseText = (string)Properties.LicenseText.ResourceManager.GetObject("DotNetZip") },
         new License { Name = "Hardcodet.NotifyIcon.WPF", Website = "http://www.hardcodet.net/wpf-notifyicon", LicenseText = (string)Properties.LicenseText.ResourceManager.GetObject("Hardcodet.NotifyIcon.WPF") },
         new License { Name = "Mono.Nat", Website = "https://github.com/alanmcgovern/Mono.Nat", LicenseText = (string)Properties.LicenseText.ResourceManager.GetObject("Mono.Nat") },

@@ -20,7 +20,7 @@ using System.Windows.Media.Effects;
 using _belraDex.Public;
 using Core.Logger;
 using Downloader;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Launcher.Theme;
 using Launcher.ViewModels;
 using Path = System.IO.Path;
@@ -233,9 +233,9 @@ namespace Launcher
             await ProductsList.Instance.GetItemsList();
 
             // run game from startup
-            if (Environment.GetCommandLineArgs().Contains("/startup"))
+            if (Environment.GetCommandLineArgs().Contains("-autostart"))
             {
-                // With /startup on the command line the window minimizes right after the product
+                // With -autostart on the command line the window minimizes right after the product
                 // list loads.
                 Button_Click(this, null);
             }
@@ -622,7 +622,7 @@ namespace Launcher
 
         private void ShowLog_Click(object sender, RoutedEventArgs e)
         {
-            string logFileName = Path.Combine(Settings.DataFolder, "calreTecLog.log");
+            string logFileName = Path.Combine(Settings.DataFolder, "1CLauncherLog.log");
             // Opens the log with whatever program Windows associates with .log files.
             if (File.Exists(logFileName))
                 System.Diagnostics.Process.Start(logFileName);

@@ -1237,7 +1237,7 @@ namespace Launcher
                     using (var writer = new StreamWriter(Combine(desktopFolder, ShortcutName)))
                     {
                         writer.WriteLine("[InternetShortcut]");
-                        writer.WriteLine($"URL = oblavio://run/{Id}");
+                        writer.WriteLine($"URL = games1c://run/{Id}");
                         writer.WriteLine("IconIndex = 0");
                         writer.WriteLine("IconFile = " + Combine(InstallFolder, StartSettingsList[0].executable).Replace("\\", "/"));
                         writer.WriteLine("HotKey = 0");
@@ -1339,7 +1339,7 @@ namespace Launcher
                 SystemSettings = s.FirstOrDefault();
 
                 int version = (Environment.Is64BitOperatingSystem) ? 64 : 32;
-                Version osVersion = Environment.OSVersion.Version;
+                System.Version osVersion = Environment.OSVersion.Version;
 
                 if (SystemSettings?.sys_req == null)
                     return false;
@@ -1499,11 +1499,11 @@ namespace Launcher
                 using (var Downloader = new CdnDownloader(sourceFile, destPath, null))
                 {
                     Downloader.Start();
-                    // Waits on a pool thread, polling every 100 ms, until the download completes
-                    // or is cancelled.
+                    // Waits on a pool thread, polling every 100 ms, until the download completes,
+                    // fails or is cancelled.
                     downloadSuccess = await Task.Factory.StartNew(() =>
                     {
-                        while (Downloader.Info.Status != DownloaderState.Completed && Downloader.Info.Status != DownloaderState.Cancelled)
+                        while (Downloader.Info.Status != DownloaderState.Completed && Downloader.Info.Status != DownloaderState.Error && Downloader.Info.Status != DownloaderState.Cancelled)
                         {
 
                             Thread.Sleep(100);

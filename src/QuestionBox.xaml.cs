@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Input;
-using Core.Helpers;
 using System.Linq;
 
 namespace Launcher

@@ -25,7 +25,7 @@ namespace Launcher
         {
             // Reports the user cancel with a zero value before stopping the listener; listener is
             // null if Cancel runs before Window_Loaded has created it.
-            RestApi.API.StatLogin(Settings.Instance.ApplicationVersion, Profile.Instance.Id, StatLoginReason.СancelByUser, 0);
+            RestApi.API.StatLogin(Settings.Instance.ApplicationVersion, Profile.Instance.Id, StatLoginReason.CancelByUser, 0);
             listener.Cancel();
             Close();
         }

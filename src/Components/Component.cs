@@ -2,7 +2,6 @@ using _belraDex.Public;
 using Downloader;
 using Launcher.Properties;
 using Newtonsoft.Json;
-using RestApi;
 using System;
 using System.Collections.Generic;
 using System.IO;

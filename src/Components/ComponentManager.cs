@@ -1,7 +1,6 @@
 using _belraDex.Public;
 using Core.Logger;
 using Downloader;
-using Launcher.Components.Json;
 using Launcher.Extensions;
 using Newtonsoft.Json;
 using System;

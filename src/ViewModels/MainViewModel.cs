@@ -1,3 +1,4 @@
+using _belraDex.Public;
 using Core.Logger;
 using Core.MVVM.Commands;
 using Downloader;
@@ -80,7 +81,7 @@ namespace Launcher.ViewModels
 
         private static void ShowSettingsWindow()
         {
-            var dlg = new Theme.Options();
+            var dlg = new Options();
             MainWindow.Instance.ShowDialog(dlg);
         }
 
@@ -90,7 +91,7 @@ namespace Launcher.ViewModels
         {
             LogService.Instance.Info("User requested TORVATIA Games changelog");
 
-            var dlg = new Theme.VersionHistoryWindow(36);
+            var dlg = new VersionHistoryWindow(36);
             MainWindow.Instance.ShowDialog(dlg);
         }
 
@@ -221,7 +222,8 @@ namespace Launcher.ViewModels
                 {
                     LogService.Instance.Debug("Login by token initiated");
                     Profile.Instance.Status = ProfileStatus.Busy;
-                    RestApi.API.Domain = domain;
+                    if (!string.IsNullOrEmpty(domain))
+                        RestApi.API.Domain = domain;
                     var resp = await RestApi.API.LoginByToken(token,preLoginResponse.AccountId);
                     if (resp == null)
                     {
@@ -291,7 +293,7 @@ namespace Launcher.ViewModels
             {
                 foreach(var item in listResponse.eula)
                 {
-                    var eulaDlg = new Theme.EULA(item, product.Id)
+                    var eulaDlg = new EULA(item, product.Id)
                     {
                         Owner = MainWindow.Instance
                     }; 
@@ -351,7 +353,7 @@ namespace Launcher.ViewModels
             var minimizeOnClose = Settings.Instance.MinimizeOnClose;
             if (!minimizeOnClose.HasValue)
             {
-                var firstCloseQuery = new Theme.FirstCloseQuery();
+                var firstCloseQuery = new FirstCloseQuery();
                 MainWindow.Instance.ShowDialog(firstCloseQuery);
                 minimizeOnClose = Settings.Instance.MinimizeOnClose;
                 if (minimizeOnClose == true)
