@@ -1,0 +1,2 @@
+@rem Stand-in for the store's server: test game build data.
+@exit 0

@@ -1,0 +1,33 @@
+// Stand-in for the store's server: command line entry. StoreServer.exe [--port N] [--data DIR]
+// serves the data folder (default: Data beside the exe) on http://localhost:N/ until Ctrl+C.
+using System;
+using System.Threading;
+using API.Base;
+
+namespace StoreServer
+{
+    static class Program
+    {
+        static void Main(string[] args)
+        {
+            int port = int.Parse(Routes.DefaultPort);
+            string data = null;
+            for (int i = 0; i + 1 < args.Length; i++)
+            {
+                if (args[i] == "--port")
+                    port = int.Parse(args[++i]);
+                else if (args[i] == "--data")
+                    data = args[++i];
+            }
+
+            var stop = new ManualResetEvent(false);
+            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+            using (var server = new Server(data, port))
+            {
+                server.Start();
+                Console.WriteLine($"Store server stand-in listening on {server.BaseAddress}; Ctrl+C stops it.");
+                stop.WaitOne();
+            }
+        }
+    }
+}
