@@ -118,6 +118,36 @@ namespace Launcher.Tests
         }
 
         [Fact]
+        public async Task DownloadCanBePausedResumedAndCancelled()
+        {
+            using (StartServer())
+            {
+                await SignIn();
+                DownloadManager.Instance.Initialize(new DownloaderConfiguration { MaxDownloadSpeed = 100 });
+                var c = new Component { GUID = Guid101, Build = 1001, Type = "full", State = ComponentState.Downloading };
+                c.resource = (await RestApi.API.GetComponentBuildDistrib(Guid101, 1001)).distrib.First(d => d.type == "full").resources[0];
+                c.Downloader = DownloadManager.Instance.CreateDownloader<CdnDownloader>(c.resource.link, Archive(c), c.resource.crc);
+                var project = new ProjectComponents { State = ComponentState.Downloading };
+                project.components.Add(c);
+                _ = c.Downloader.Start();
+
+                project.Pause();
+                Assert.Equal(ComponentState.Suspended, project.State);
+                Assert.Equal(DownloaderState.Paused, c.Downloader.Info.Status);
+                project.Pause();
+                Assert.Equal(ComponentState.Downloading, project.State);
+                Assert.Equal(DownloaderState.Downloading, c.Downloader.Info.Status);
+
+                project.Cancel();
+                for (var clock = Stopwatch.StartNew(); c.State != ComponentState.Undefined && clock.ElapsedMilliseconds < 10000;)
+                    await Task.Delay(50);
+                Assert.Equal(DownloaderState.Canceled, c.Downloader.Info.Status);
+                Assert.Empty(DownloadManager.Instance.Items);
+                Assert.False(File.Exists(Archive(c) + ".part"));
+            }
+        }
+
+        [Fact]
         public async Task NextStartRestoresComponentRecordsAndDownloads()
         {
             await ComponentManager.Instance.Initialize();

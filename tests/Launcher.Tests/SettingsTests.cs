@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -45,6 +46,23 @@ namespace Launcher.Tests
             Assert.True(s.DebugTrace);
             Assert.Equal(101, s.LastSelectedGame);
             Assert.Equal(GamesFolder, s.GamesFolder);
+        }
+
+        [Fact]
+        public void ChosenLanguageIsSavedForTheNextStart()
+        {
+            Settings.Instance.Locale = null;
+            var english = Assert.Single(Settings.Instance.AvailableLocales);
+            Assert.Equal("en-US", english.ShortName);
+            Assert.False(english.IsSelected);
+
+            english.IsSelected = true;
+            Settings.SaveToFile();
+            Settings.Instance.Locale = null;
+            Settings.LoadFromFile();
+
+            Assert.Equal("en-US", Settings.Instance.Locale);
+            Assert.True(Settings.Instance.AvailableLocales.Single().IsSelected);
         }
 
         [Fact]

@@ -41,6 +41,18 @@ namespace Launcher.Tests
         }
 
         [Fact]
+        public void GameCommandLineHistoryKeepsTenDistinctEntriesNewestFirst()
+        {
+            var data = new ProductData();
+            for (int i = 0; i < 12; i++)
+                data.NewCommandLineArgs = "-arg" + i;
+            data.NewCommandLineArgs = "-arg5";
+
+            Assert.Equal("-arg5", data.CommandLineArgs);
+            Assert.Equal(Enumerable.Range(2, 10).Reverse().Select(i => "-arg" + i), data.CommandLineArgsHistory);
+        }
+
+        [Fact]
         public async Task ForEachAsyncRunsEveryItemWithinTheLimitEvenWhenSomeFail()
         {
             int running = 0, peak = 0, done = 0;
