@@ -75,10 +75,18 @@ namespace Downloader
 
         internal DownloaderConfiguration Configuration { get; private set; } = new DownloaderConfiguration();
 
-        // A copy, so callers may clear downloaders while looping over it.
+        // Each enumeration reads the downloaders as they are then (the downloads window refreshes
+        // it every second), as a copy, so callers may clear downloaders while looping over it.
         public IEnumerable<BaseDownloader> Items
         {
-            get { lock (items) return items.ToArray(); }
+            get
+            {
+                BaseDownloader[] copy;
+                lock (items)
+                    copy = items.ToArray();
+                foreach (var downloader in copy)
+                    yield return downloader;
+            }
         }
 
         public void Initialize(DownloaderConfiguration configuration)

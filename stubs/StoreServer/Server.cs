@@ -1,16 +1,21 @@
 // Stand-in for the store's server: answers every route of the API client stand-in's route table
 // (stubs/PublicApi/Routes.cs) over HTTP from a data folder (store.json and builds/), and serves
 // the build packages and loose build files as the CDN under /cdn/<mirror>/<build>/. Sessions,
-// ownership and EULA acceptance live in memory; only MarkOwned makes a game owned.
+// ownership and EULA acceptance live in memory; only MarkOwned makes a game owned. /ws and /login
+// stand in for the store's sign-in site that the launcher's LoginListener uses.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Web;
 using _belraDex.Public;
 using API.Base;
 using Newtonsoft.Json;
@@ -31,6 +36,8 @@ namespace StoreServer
         readonly HashSet<string> remembered = new HashSet<string>();
         readonly HashSet<(int user, int project)> owned = new HashSet<(int, int)>();
         readonly HashSet<(int user, int project, int eula)> accepted = new HashSet<(int, int, int)>();
+        readonly Dictionary<string, WebSocket> sockets = new Dictionary<string, WebSocket>();
+        readonly int httpsPort;
         StoreData store;
         HttpListener listener;
         string cdnFolder;
@@ -40,11 +47,12 @@ namespace StoreServer
         public string BaseAddress => "http://" + Domain + "/";
 
         // dataFolder null: the Data folder beside this assembly (its original place, also when a
-        // test runner shadow-copies it); port 0: any free port.
-        public Server(string dataFolder = null, int port = 0)
+        // test runner shadow-copies it); port 0: any free port; httpsPort 0: no https.
+        public Server(string dataFolder = null, int port = 0, int httpsPort = 0)
         {
             this.dataFolder = dataFolder ?? Path.Combine(Path.GetDirectoryName(new Uri(typeof(Server).Assembly.CodeBase).LocalPath), "Data");
             Port = port;
+            this.httpsPort = httpsPort;
             routes = new Dictionary<string, Func<HttpListenerRequest, object>>
             {
                 [Routes.PreAuthorize] = PreAuthorize,
@@ -99,6 +107,9 @@ namespace StoreServer
             }
             listener = new HttpListener();
             listener.Prefixes.Add(BaseAddress);
+            // Any host name (localhost, node.localhost), with the certificate bound to the port.
+            if (httpsPort != 0)
+                listener.Prefixes.Add($"https://+:{httpsPort}/");
             listener.Start();
             Task.Run(() => Listen(listener));
         }
@@ -162,6 +173,16 @@ namespace StoreServer
                 if (path.StartsWith("/cdn/"))
                 {
                     ServeFile(context);
+                    return;
+                }
+                if (path == "/ws")
+                {
+                    AcceptSocket(context).Wait();
+                    return;
+                }
+                if (path == "/login")
+                {
+                    LoginPage(context);
                     return;
                 }
                 if (!routes.TryGetValue(path, out var route))
@@ -252,7 +273,7 @@ namespace StoreServer
         object PreAuthorize(HttpListenerRequest r)
         {
             var u = LongTermUser(r);
-            return new PreAuthResponse { login = u?.email ?? "", mode = u != null && remembered.Contains(r.Headers[Routes.LongTermTokenHeader]) ? AuthMode.Full : AuthMode.Partial };
+            return new PreAuthResponse { login = u?.email ?? "", mode = RememberedUser(r) != null ? AuthMode.Full : AuthMode.Partial };
         }
 
         object LogIn(HttpListenerRequest r)
@@ -269,13 +290,19 @@ namespace StoreServer
             int colon = text.IndexOf(':');
             var u = FindUser(colon < 0 ? text : text.Substring(0, colon));
             // After a full pre-authorization the launcher signs in with a placeholder password and
-            // the user's long-term token.
-            if (u == null || (colon < 0 || text.Substring(colon + 1) != u.password) && LongTermUser(r) != u)
+            // the user's remembered long-term token; any other token does not stand in for it.
+            if (u == null || (colon < 0 || text.Substring(colon + 1) != u.password) && RememberedUser(r) != u)
                 throw new HttpError(615);
+            return SignIn(u, Arg(r, "autosign") == "true");
+        }
+
+        // A banned account gets empty tokens, its ban's reason and end.
+        LoginResponse2 SignIn(UserData u, bool remember)
+        {
             if (Banned(u.ban))
                 return new LoginResponse2 { l_token = "", sid = "", reason = u.ban.reason, ban_expired = u.ban.ban_expired };
             Console.WriteLine($"signed in: {u.email}");
-            return Issue(u, Arg(r, "autosign") == "true");
+            return Issue(u, remember);
         }
 
         // Ends the session and its long-term token, so the next pre-authorization is not a full one.
@@ -318,6 +345,77 @@ namespace StoreServer
             if (remember)
                 remembered.Add(tokens.l_token);
             return tokens;
+        }
+
+        // ---- The sign-in site (LoginListener): the launcher's WebSocket waits under a new
+        // connection id, which the browser's page then signs in.
+
+        async Task AcceptSocket(HttpListenerContext context)
+        {
+            var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
+            var id = Guid.NewGuid().ToString("N");
+            await Send(socket, new { connection_id = id });
+            var buffer = new byte[4096];
+            var request = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+            Console.WriteLine($"ws {id}: {Encoding.UTF8.GetString(buffer, 0, request.Count)}");
+            lock (sync)
+                sockets[id] = socket;
+        }
+
+        static Task Send(WebSocket socket, object message)
+        {
+            var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message));
+            return socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+
+        // GET: the form; POST: checks the login and password as LogIn does and sends the answer
+        // down the socket kept for s_id.
+        void LoginPage(HttpListenerContext context)
+        {
+            var r = context.Request;
+            var id = r.QueryString["s_id"] ?? "";
+            string message = null;
+            bool done = false;
+            if (r.HttpMethod == "POST")
+            {
+                NameValueCollection form;
+                using (var reader = new StreamReader(r.InputStream, Encoding.UTF8))
+                    form = HttpUtility.ParseQueryString(reader.ReadToEnd());
+                WebSocket socket = null;
+                LoginResponse2 answer = null;
+                lock (sync)
+                {
+                    var u = FindUser(form["login"] ?? "");
+                    if (u == null || form["password"] != u.password)
+                        message = "Wrong e-mail, login or password.";
+                    else if (!sockets.TryGetValue(id, out socket))
+                        message = "No launcher waits for this sign-in: start it again from the launcher.";
+                    else
+                    {
+                        sockets.Remove(id);
+                        answer = SignIn(u, false);
+                    }
+                }
+                if (answer != null)
+                {
+                    Send(socket, answer).Wait();
+                    message = "Done: you can go back to the launcher.";
+                    done = true;
+                }
+            }
+            var html = $@"<!DOCTYPE html><html><head><meta charset=""utf-8""><title>Sign in</title></head><body>
+<p>{WebUtility.HtmlEncode(message)}</p>" + (done ? "" : $@"
+<form method=""post"" action=""/login?s_id={WebUtility.UrlEncode(id)}"">
+<p><label>E-mail or login <input name=""login""></label></p>
+<p><label>Password <input name=""password"" type=""password""></label></p>
+<p><button type=""submit"">Sign in</button></p>
+</form>") + "</body></html>";
+            Console.WriteLine($"{r.HttpMethod} /login -> 200");
+            var body = Encoding.UTF8.GetBytes(html);
+            context.Response.ContentType = "text/html; charset=utf-8";
+            context.Response.ContentLength64 = body.Length;
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.Close();
         }
 
         // ---- Catalogue
@@ -438,6 +536,9 @@ namespace StoreServer
 
         UserData LongTermUser(HttpListenerRequest r) =>
             longTerm.TryGetValue(r.Headers[Routes.LongTermTokenHeader] ?? "", out var u) ? u : null;
+
+        UserData RememberedUser(HttpListenerRequest r) =>
+            remembered.Contains(r.Headers[Routes.LongTermTokenHeader] ?? "") ? LongTermUser(r) : null;
 
         UserData FindUser(string name) =>
             store.users.FirstOrDefault(u => string.Equals(u.email, name, StringComparison.OrdinalIgnoreCase) || string.Equals(u.login, name, StringComparison.OrdinalIgnoreCase));
