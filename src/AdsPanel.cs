@@ -135,7 +135,7 @@ namespace Launcher
             if(!File.Exists(LocalURI))
             {
                 LogService.Instance.Info("Caching image '" + URI + "'");
-	            var client = new WebClient();
+	            using var client = new WebClient();
                 // Creates Settings.CacheFolder, which GetCachePath treats as the current folder
                 // when empty.
                 FileExtension.ForceCreateDirectory(Settings.CacheFolder);

@@ -183,7 +183,8 @@ namespace Launcher
             System.Windows.MessageBox.Show(message, unhandledExceptionHeader);
 
             LogService.Instance.Warning($"{message}");
-            Shutdown();
+            // The handler may run on a worker thread; Shutdown must run on the UI thread.
+            Dispatcher.Invoke(Shutdown);
         }
     }
 }

@@ -96,9 +96,9 @@ namespace Launcher
                 }
             }
 
-            // The first load uses the launcher's saved locale and runs off the constructor so the
-            // window can open before the content arrives.
-            Task.Factory.StartNew(() =>
+            // The first load uses the launcher's saved locale and runs on the UI thread after the
+            // constructor, so the window can open before the content arrives.
+            Dispatcher.InvokeAsync(() =>
             {
                 GetEula(Settings.Instance.Locale);
             });
@@ -135,7 +135,7 @@ namespace Launcher
             }
             catch (Exception exception)
             {
-                LogService.Instance.Warning(string.Format("Error accepting EULA {0} lang {1}. Reason: {2}", (object)Item.id, (object)EulaContent.lang, (object)exception.Message), nameof(Accept_click));
+                LogService.Instance.Warning(string.Format("Error accepting EULA {0} lang {1}. Reason: {2}", (object)Item.id, (object)EulaContent?.lang, (object)exception.Message), nameof(Accept_click));
                 MessageBox.ShowLocalized("Error.EULA", exception.Message);
             }
             // A null response means the request threw. The dialog then reports false, just as a
@@ -155,7 +155,7 @@ namespace Launcher
             }
             catch (Exception exception)
             {
-                LogService.Instance.Warning(string.Format("Error declining EULA {0} lang {1}. Reason: {2}", (object)Item.id, (object)EulaContent.lang, (object)exception.Message), nameof(Decline_click));
+                LogService.Instance.Warning(string.Format("Error declining EULA {0} lang {1}. Reason: {2}", (object)Item.id, (object)EulaContent?.lang, (object)exception.Message), nameof(Decline_click));
                 MessageBox.ShowLocalized("Error.EULA", exception.Message);
             }
             // Declining always returns false, whether or not the server call succeeded.

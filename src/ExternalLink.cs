@@ -25,7 +25,6 @@ namespace Launcher
             catch (Win32Exception ex)
             {
                 MessageBox.ShowLocalized("Error.StartProcessLink", url, ex.ErrorCode, ex.Message);
-                MessageBox.Show(ex.Message);
                 LogService.Instance.Warning($"Error navigating link: {ex.ErrorCode} - {ex.Message}");
             }
             catch (Exception ex)

@@ -21,10 +21,11 @@ namespace Launcher
 
             try
             {
-                var searcher = GetSearcher(HDDdevice);
+                using var searcher = GetSearcher(HDDdevice);
                 if (searcher != null)
                 {
-                    foreach (var msObj in searcher.Get())
+                    using var found = searcher.Get();
+                    foreach (var msObj in found)
                     {
                         // Only the first disk returned is used. A missing serial adds nothing to
                         // the id.
@@ -72,7 +73,9 @@ namespace Launcher
             var searcher = GetSearcher(OSdevice);
             if (searcher != null)
             {
-                foreach (var msObj in searcher.Get())
+                using (searcher)
+                using (var found = searcher.Get())
+                foreach (var msObj in found)
                 {
                     var name = msObj["Caption"]?.ToString() ?? "Unknown";
                     var version = msObj["Version"]?.ToString() ?? "Unknown";
@@ -84,7 +87,9 @@ namespace Launcher
             searcher = GetSearcher(CPUdevice);
             if (searcher != null)
             {
-                foreach (var msObj in searcher.Get())
+                using (searcher)
+                using (var found = searcher.Get())
+                foreach (var msObj in found)
                 {
                     var name = msObj["Name"]?.ToString() ?? "Unknown";
                     LogService.Instance.Info("CPU: " + name);
@@ -94,7 +99,9 @@ namespace Launcher
             searcher = GetSearcher(GPUdevice);
             if (searcher != null)
             {
-                foreach (var msObj in searcher.Get())
+                using (searcher)
+                using (var found = searcher.Get())
+                foreach (var msObj in found)
                 {
                     var name = msObj["Name"]?.ToString() ?? "Unknown";
                     LogService.Instance.Info("GPU: " + name);

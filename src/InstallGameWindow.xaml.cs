@@ -29,6 +29,7 @@ namespace Launcher
             {
                 MessageBox.Show(Properties.Resources.Error_Requesting);
                 Close();
+                return;
             }
 
             InstallSize.Text = FormatUtils.FileSizeToString(size);

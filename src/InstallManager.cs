@@ -72,12 +72,13 @@ namespace Launcher
                     // приостановим все загрузки
                     DownloadManager.Instance.PauseAll();
 
-                    extracted = 0;
-                    validated = 0;
                     uncompressedSize = 0;
 
                     foreach (Component component in ProjComp.components)
                     {
+                        // uncompressedSize is set per archive, so progress is counted per component.
+                        extracted = 0;
+                        validated = 0;
                         if (cancellationToken.IsCancellationRequested)
                         {
                             State = InstallerState.Cancelled;
@@ -102,6 +103,7 @@ namespace Launcher
                         {
                             ProjComp.State = ComponentState.Error;
                             State = InstallerState.Error;
+                            return;
                         }
                     }
                 }

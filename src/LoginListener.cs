@@ -42,6 +42,9 @@ namespace Launcher
         public LoginListener()
         {
             cancellationToken = new CancellationTokenSource();
+            // The event and result are static, so a previous login's must not carry over.
+            loginDone.Reset();
+            loginResult = null;
         }
 
         /// <summary>
@@ -59,17 +62,14 @@ namespace Launcher
             string socketRecieved = null;
             dynamic socketResponse = null;
             ArraySegment<byte> buffer = new(new byte[1024 * 4]);
-            System.Net.WebSockets.Managed.ClientWebSocket webSocket = new();
+            using System.Net.WebSockets.Managed.ClientWebSocket webSocket = new();
 
             try
             {
                 await webSocket.ConnectAsync(new Uri("wss://" + hostname + "/ws"), cancellationToken.Token);
                 // The first message is expected to be JSON holding connection_id, which is echoed
                 // back and also put in the login URL.
-                await webSocket.ReceiveAsync(buffer, cancellationToken.Token);
-                // The whole 4096-byte buffer is decoded, not just the received count, so the
-                // string carries trailing NUL characters after the JSON.
-                socketRecieved = Encoding.UTF8.GetString(buffer.Array);
+                socketRecieved = await ReceiveText(webSocket, buffer, cancellationToken.Token);
                 socketResponse = JsonConvert.DeserializeObject(socketRecieved);
 
                 NodeRequest rs = new()
@@ -105,9 +105,7 @@ namespace Launcher
                 //await response from the socket now
                 try
                 {
-                    // The same 4096-byte buffer is reused; a shorter second message leaves bytes
-                    // of the first one after it in the decoded text.
-                    await webSocket.ReceiveAsync(buffer, cancellationToken.Token);
+                    socketRecieved = await ReceiveText(webSocket, buffer, cancellationToken.Token);
                 }
                 catch (Exception ex)
                 {
@@ -120,7 +118,7 @@ namespace Launcher
                     return;
                 }
 
-                string socketLogin = Encoding.UTF8.GetString(buffer.Array);
+                string socketLogin = socketRecieved;
 
                 try
                 {
@@ -136,6 +134,24 @@ namespace Launcher
             }
 
             loginDone.Set();
+        }
+
+        /// <summary>
+        /// Reads one whole text message, frame by frame, decoding only the bytes received.
+        /// </summary>
+        static async Task<string> ReceiveText(System.Net.WebSockets.Managed.ClientWebSocket webSocket, ArraySegment<byte> buffer, CancellationToken token)
+        {
+            using (var text = new System.IO.MemoryStream())
+            {
+                WebSocketReceiveResult result;
+                do
+                {
+                    result = await webSocket.ReceiveAsync(buffer, token);
+                    text.Write(buffer.Array, 0, result.Count);
+                }
+                while (!result.EndOfMessage);
+                return Encoding.UTF8.GetString(text.ToArray());
+            }
         }
     }
 }

@@ -95,6 +95,9 @@ namespace Launcher
                     LogService.Instance.Info("Updating UpdateAgent");
                     if (Directory.Exists("UpdateAgent"))
                     {
+                        // A folder left by an earlier failed delete would make the move throw.
+                        if (Directory.Exists("UpdateAgent_Old"))
+                            Directory.Delete("UpdateAgent_Old", true);
                         Directory.Move("UpdateAgent", "UpdateAgent_Old");
                     }
 
@@ -224,7 +227,7 @@ namespace Launcher
 
         private void PasswordBox_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Return)
+            if (e.Key == Key.Return && LoginEnabled)
                 Login_Click(sender, new RoutedEventArgs());
         }
 

@@ -213,6 +213,8 @@ namespace Launcher
             Settings.SaveToFile();
             this.TrayIcon.Visibility = Visibility.Collapsed;
             this.GamesList.SelectionChanged -= this.GamesList_SelectionChanged;
+            ProductsList.Instance.ShowBaloonEvent -= this.ShowBalloon;
+            this.SelfUpdateTimer?.Dispose();
 
             // Static callers such as Minimize and BringToFront need Instance, and it is null from
             // here on.
@@ -505,6 +507,9 @@ namespace Launcher
             this.AdsPanel.Visibility = Visibility.Collapsed;
 
             await selected.Activate();
+            // A game selected while Activate ran shows its own ads instead.
+            if (selected != ProductsList.Instance.SelectedItem)
+                return;
 
             this.AdsPanel.Content = selected.AdsPanel.Component;
 

@@ -56,9 +56,10 @@ namespace Launcher
 
             if (caller != null)
             {
-                // After ShowDialog returns, the blur animates back to radius 1, not 0, and the
-                // effect stays attached to the owner.
+                // After ShowDialog returns, the blur animates back to radius 1, then the effect is
+                // removed from the owner unless another dialog has set its own.
                 da = new DoubleAnimation(1, System.TimeSpan.FromMilliseconds(250));
+                da.Completed += (s, e) => { if (caller.Effect == blur) caller.Effect = null; };
                 blur.BeginAnimation(BlurEffect.RadiusProperty, da);
             }
         }

@@ -17,7 +17,7 @@ namespace Launcher
             {
                 // OpenSubKey returns null if the Run key is missing; the resulting exception ends
                 // up in the catch and is only logged.
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true))
                 // Any value under this name counts as enabled; its path is not checked against the
                 // running executable.
                 if (rk.GetValue("TORVATIA Launcher") != null)
@@ -49,7 +49,7 @@ namespace Launcher
         {
             try
             {
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true))
 
                 if (StartWithWindows.IsChecked == true)
                     rk.SetValue("TORVATIA Launcher", "\"" + System.Reflection.Assembly.GetExecutingAssembly().Location + "\" -autostart");

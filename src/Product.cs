@@ -317,7 +317,7 @@ namespace Launcher
             if (!System.IO.File.Exists(LocalURI))
             {
                 LogService.Instance.Info($"Caching image '{URI}'");
-                var client = new WebClient();
+                using var client = new WebClient();
                 FileExtension.ForceCreateDirectory(Settings.CacheFolder);
                 try
                 {
@@ -838,6 +838,7 @@ namespace Launcher
                 
             }
 
+            GameProcess?.Dispose();
             GameProcess = null;
             TokenResponse = null;
 
@@ -910,6 +911,7 @@ namespace Launcher
             ProcessStartInfo startInfo = new ProcessStartInfo(FileName);
             startInfo.WorkingDirectory = System.IO.Path.Combine(InstallFolder, startParams.working_folder);
             TokenResponse = null;
+            startInfo.Arguments = $"{string.Join(" ", startParams.parameters)} {ProductData.CommandLineArgs}";
 
             // With no access token, the game starts without a token argument or token variable.
             if (Profile.Instance.AccessToken != null)
@@ -1108,7 +1110,9 @@ namespace Launcher
             State = ProductState.Deleting;
             ProductData.Save();
 
-            if (System.IO.Directory.Exists(InstallFolder))
+            // With neither a saved folder nor the server's install_dir, InstallFolder is the whole
+            // games folder, which is not deleted.
+            if (System.IO.Directory.Exists(InstallFolder) && !String.IsNullOrEmpty(ProductData.InstallFolder ?? SystemSettings?.install_dir))
             {
                 LogService.Instance.Info($"Delete game '{Name}'");
                 try

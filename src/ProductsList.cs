@@ -124,10 +124,11 @@ namespace Launcher
         /// </summary>
         public async void MaintenanceCheckTimer(object sender, ElapsedEventArgs e)
         {
-            if (SelectedItem == null)
+            var selected = SelectedItem;
+            if (selected == null)
                 return;
 
-            await SelectedItem.CheckForMaintenance(); // не проверяем внутренний стейт, т.к. возможно сервера еще не обновились. вместо проверки используем результат ошибки
+            await selected.CheckForMaintenance(); // не проверяем внутренний стейт, т.к. возможно сервера еще не обновились. вместо проверки используем результат ошибки
             AjustMaintenanceTimerInterval();
         }
 
@@ -172,7 +173,7 @@ namespace Launcher
                 Product selected = Items.FirstOrDefault(f => f.Id == Settings.Instance.LastSelectedGame);
 
                 // Отсылаем в диспатчер, т.к. этот метод запускаечтся в отдельном потоке и может вызывать исключения при изменении SelectedItem
-                Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() => SelectedItem = selected ?? Items.FirstOrDefault()));
+                System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => SelectedItem = selected ?? Items.FirstOrDefault()));
             }
             catch (Exception e)
             {

@@ -219,6 +219,12 @@ namespace Launcher
                     return null;
                 }
 
+                if (response == null)
+                {
+                    Status = ProfileStatus.NoConnection;
+                    return null;
+                }
+
                 // Tokens go both to the profile and to the API client. LongTermToken also persists
                 // to disk.
                 LongTermToken = response.l_token;

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
+using System.Security.Principal;
 using System.Web;
 using System.Windows;
 using System.Windows.Input;
@@ -35,9 +36,17 @@ public abstract class ProtocolService : MarshalByRefObject, IUriHandler
     public virtual void Register(string exePath = null)
     {
         RemotingServices.Marshal(this, this.GetType().Name);
-        IpcServerChannel channel = new IpcServerChannel(this.IpcChannelName);
-        ChannelServices.RegisterChannel(channel, false);
-        channel.StartListening(null);
+        try
+        {
+            // Only processes of the current user may connect to the channel.
+            IpcServerChannel channel = new IpcServerChannel(new Dictionary<string, object> { { "portName", this.IpcChannelName }, { "authorizedGroup", WindowsIdentity.GetCurrent().Name } }, null);
+            ChannelServices.RegisterChannel(channel, false);
+            channel.StartListening(null);
+        }
+        catch (RemotingException)
+        {
+            // another instance already listens on the channel; HandleStartup hands the URI to it
+        }
 
         UpdateSchemeRegistry(exePath);
     }
@@ -119,8 +128,9 @@ public abstract class ProtocolService : MarshalByRefObject, IUriHandler
             InvokeCommand(this.UnknownCommand, null);
             return false;
         }
-        catch
+        catch (Exception e)
         {
+            LogService.Instance.Warning($"Cannot handle command '{uriStr}': {e.Message}");
             return false;
         }
     }

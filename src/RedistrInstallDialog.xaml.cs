@@ -78,7 +78,7 @@ namespace Launcher
 
                     LogService.Instance.Info($"Executing '{procInfo.FileName}' with args '{item.arg}'");
                     // Start the process
-                    var proc = new Process
+                    using var proc = new Process
                     {
                         StartInfo = procInfo
                     };

@@ -451,7 +451,8 @@ namespace Launcher
             {
                 // Removes the launcher's autostart entry; if the Run key is missing, OpenSubKey
                 // returns null and the catch logs it.
-                Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true).DeleteValue(@"TORVATIA Launcher", false);
+                using (var rk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true))
+                    rk.DeleteValue(@"TORVATIA Launcher", false);
             }
             catch
             {

@@ -39,8 +39,7 @@ namespace Launcher
             InitializeComponent();
             Data.ItemsSource = DownloadManager.Instance.Items;
 
-            // This timer is not stopped when the window closes, so its ticks keep calling
-            // Dispatcher.Invoke after Close.
+            // The timer is disposed when the window closes.
             var timer = new Timer
             {
                 Interval = 1000,
@@ -49,6 +48,7 @@ namespace Launcher
 
             timer.Elapsed += Timer_Elapsed;
             timer.Start();
+            Closed += (s, e) => timer.Dispose();
         }
 
         private void Timer_Elapsed(object sender, EventArgs e)

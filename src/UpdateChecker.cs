@@ -63,7 +63,7 @@ namespace Launcher
             sInfo.UseShellExecute = false;
             if(!string.IsNullOrEmpty(Arguments))
             {
-                sInfo.Arguments = Profile.Instance.AccessToken;
+                sInfo.Arguments = Arguments;
             }
             sInfo.WorkingDirectory = Path.Combine(appdir, "UpdateAgent");
             sInfo.EnvironmentVariables["UpdateProcessName"] = Process.GetCurrentProcess().ProcessName;

@@ -138,6 +138,7 @@ namespace Launcher
             catch(Exception error)
             {
                 LogService.Instance.Exception(error);
+                CanBeValidated = false;
             }
         }
     }

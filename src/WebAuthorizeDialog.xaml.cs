@@ -35,9 +35,8 @@ namespace Launcher
             listener = new LoginListener();
             await listener.Connect();
 
-            // WaitOne blocks the UI thread until the login finishes, so the window does not
-            // respond while waiting.
-            LoginListener.loginDone.WaitOne();
+            // The wait runs off the UI thread, so the window stays responsive and can be cancelled.
+            await System.Threading.Tasks.Task.Run(() => LoginListener.loginDone.WaitOne());
             if (LoginListener.loginResult!=null)
             {
                 Profile.Instance.WSSLogin(LoginListener.loginResult);

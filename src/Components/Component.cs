@@ -84,7 +84,7 @@ namespace Launcher.Components
 
         public void Load()
         {
-            string path = Path.Combine(Settings.ComponentCacheFolder, FileName + ".json");
+            string path = Path.Combine(Settings.ComponentCacheFolder, GUID + ".json");
             if (!File.Exists(path))
                 return;
 
@@ -93,6 +93,7 @@ namespace Launcher.Components
             try
             {
                 data = File.ReadAllText(path);
+                JsonConvert.PopulateObject(data, this);
             }
             catch (Exception)
             {
@@ -102,8 +103,6 @@ namespace Launcher.Components
         }
         public void Save()
         {
-            // Saves under GUID alone while Load reads FileName, which also includes build, type
-            // and distrib id; the two paths differ.
             string path = Path.Combine(Settings.ComponentCacheFolder, GUID + ".json");
             string data = JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented);
             FileExtension.WriteAllTextWithBackup(path, data);
@@ -246,10 +245,9 @@ namespace Launcher.Components
                 return false;
             }
 
-            // Links are logged and reported only by their first 16 characters; a link shorter than
-            // that throws here.
-            RestApi.API.StatInstallStage(ProductsList.Instance.SelectedItem.Id, "install", "download", Source.ToString(), resource.link.Substring(0, 16), -1, -1);
-            Core.Logger.LogService.Instance.Info(String.Format("File type of '{0}' will be dowloaded from '{1}...'", resource.type, resource.link.Substring(0, 16)));
+            // Links are logged and reported only by their first 16 characters.
+            RestApi.API.StatInstallStage(ProductsList.Instance.SelectedItem.Id, "install", "download", Source.ToString(), resource.link.Substring(0, Math.Min(16, resource.link.Length)), -1, -1);
+            Core.Logger.LogService.Instance.Info(String.Format("File type of '{0}' will be dowloaded from '{1}...'", resource.type, resource.link.Substring(0, Math.Min(16, resource.link.Length))));
 
             var size = GetFileSize(resource);
 
@@ -258,11 +256,11 @@ namespace Launcher.Components
             // so it may be of another type than Source.
             if (size == 0 && buildDistrib.resources.Count > 1)
             {
-                Core.Logger.LogService.Instance.Warning(String.Format("File '{0}...' cannot be accessed this time", resource.link.Substring(0, 16)));
+                Core.Logger.LogService.Instance.Warning(String.Format("File '{0}...' cannot be accessed this time", resource.link.Substring(0, Math.Min(16, resource.link.Length))));
 
                 resource = buildDistrib.resources.FirstOrDefault(f => f != resource);
 
-                Core.Logger.LogService.Instance.Info(String.Format("Changing file to '{0}...'", resource.link.Substring(0, 16)));
+                Core.Logger.LogService.Instance.Info(String.Format("Changing file to '{0}...'", resource.link.Substring(0, Math.Min(16, resource.link.Length))));
 
                 size = GetFileSize(resource);
             }
@@ -311,7 +309,10 @@ namespace Launcher.Components
                 return false;
 
             if (resource == null)
+            {
                 State = ComponentState.Error;
+                return false;
+            }
 
             RestApi.API.StatInstallStage(ProductsList.Instance.SelectedItem.Id, "install", "pending", "", "download", -1, -1);
 
@@ -335,13 +336,13 @@ namespace Launcher.Components
             Core.Logger.LogService.Instance.Info(String.Format("Free space is {0}", FormatUtils.FileSizeToString(GetFreeSpace(Settings.InstallersFolder))));
 
             bool retry = true;
-            // GetFreeSpace returns -1 when no ready drive matches the folder's root, which makes
-            // remaining negative and triggers the disk-space prompt even on an unknown drive.
+            // GetFreeSpace returns -1 when no ready drive matches the folder's root; the free space
+            // is then unknown and not checked.
             var remaining = GetFreeSpace(Settings.InstallersFolder) - size;
 
             // Repeats the free-space check until enough space exists or the user cancels the
             // dialog; cancelling aborts the download with false.
-            while (retry && remaining < 0)
+            while (retry && remaining < 0 && GetFreeSpace(Settings.InstallersFolder) != -1)
             {
                 if (remaining < 0)
                 {

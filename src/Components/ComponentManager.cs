@@ -53,7 +53,7 @@ namespace Launcher.Components {
                 }
             }
 
-            // Any failure from here on is swallowed, so a broken download service leaves Items
+            // Any failure from here on is only logged, so a broken download service leaves Items
             // loaded but nothing restored or seeding.
             try {
 
@@ -107,8 +107,9 @@ namespace Launcher.Components {
                     }
                 }
             }
-            catch(Exception) {
-            } 
+            catch(Exception e) {
+                LogService.Instance.Warning($"Error initializing downloads: {e.Message}");
+            }
         }
 
         /// <summary>
@@ -179,6 +180,7 @@ namespace Launcher.Components {
                 foreach (var item in Items) {
                     if (item.Equals(component)) {
                         item.State = ComponentState.Requesting;
+                        item.Source = Settings.Instance.UseP2P ? ResourceType.Dynamic : ResourceType.Default;
                         return item;
                     }
                 }
@@ -190,7 +192,7 @@ namespace Launcher.Components {
             }
             finally {
                 // Runs on every return path, but sets Source only on the new record; a cached
-                // match keeps its old Source.
+                // match gets it above.
                 component.Source = Settings.Instance.UseP2P ? ResourceType.Dynamic : ResourceType.Default;
             }
         }

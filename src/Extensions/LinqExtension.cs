@@ -26,10 +26,12 @@ namespace Launcher.Extensions
                     tasksWithThrottler.Add(Task.Run(async () =>
                     {
                         // The continuation runs however the action ends, so the slot is returned
-                        // even when the action faults or is cancelled.
+                        // even when the action faults or is cancelled; the fault or cancellation
+                        // is then passed on to WhenAll.
                         await action(item).ContinueWith(res =>
                         {
                             semaphoreSlim.Release();
+                            res.GetAwaiter().GetResult();
                         });
                     }));
                 }

@@ -30,9 +30,9 @@ ACAAgPgAAA5ID//wAA";
             UpdateShaderValue(InputProperty);
         }
 
-        public System.Drawing.Brush Input
+        public System.Windows.Media.Brush Input
         {
-            get => (System.Drawing.Brush)GetValue(InputProperty);
+            get => (System.Windows.Media.Brush)GetValue(InputProperty);
             set => SetValue(InputProperty, value);
         }
     }

@@ -91,6 +91,8 @@ namespace Launcher.Tests
                 }
 
                 Assert.Equal(ComponentState.Error, Install(c));
+                Thread.Sleep(100);
+                Assert.Equal(InstallerState.Error, InstallManager.Instance.State);
             }
         }
 
@@ -169,6 +171,10 @@ namespace Launcher.Tests
             Assert.Equal(ComponentState.Downloading, c.State);
             Assert.Equal(record.DownloaderId, c.DownloaderId);
             Assert.Equal(record.FileName, c.FileName);
+            var loaded = new Component { GUID = "g" };
+            loaded.Load();
+            Assert.Equal(record.DownloaderId, loaded.DownloaderId);
+            Assert.Equal(record.FileName, loaded.FileName);
             var downloads = DownloadManager.Instance.Items.ToDictionary(d => d.Info.Id);
             Assert.Equal(DownloaderState.AlreadyLoaded, downloads[finished.Info.Id].Info.Status);
             Assert.Equal(2, downloads[partial.Info.Id].Info.Downloaded);

@@ -69,6 +69,7 @@ namespace Launcher.Tests
             }, 3);
 
             Assert.Same(run, await Task.WhenAny(run, Task.Delay(10000)));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => run);
             Assert.Equal(20, done);
             Assert.Equal(3, peak);
         }
