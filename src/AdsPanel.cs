@@ -53,16 +53,14 @@ namespace Launcher
                 
                 foreach (var item in banners.large)
                 {
-                    var visible = item.alpha;
                     // Banners with alpha set to true are skipped; null and false are both shown.
-                    if (visible != true)
+                    if (item.alpha != true)
                         await AddPanel(item, true);
                 }
                 
                 foreach (var item in banners.small)
                 {
-                    var visible = item.alpha;
-                    if (visible != true)
+                    if (item.alpha != true)
                         await AddPanel(item, false);
                 }
             }

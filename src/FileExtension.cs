@@ -8,12 +8,12 @@ namespace Launcher
         public static void WriteAllTextWithBackup(this string path, string content)
         {
             // The previous file is kept as "<path>.backup", replacing any older backup.
-            string path2 = path + ".backup";
+            string backupPath = path + ".backup";
             if (File.Exists(path))
             {
-                if (File.Exists(path2))
-                    File.Delete(path2);
-                File.Move(path, path2);
+                if (File.Exists(backupPath))
+                    File.Delete(backupPath);
+                File.Move(path, backupPath);
             }
             byte[] bytes = Encoding.UTF8.GetBytes(content);
             // WriteThrough asks the OS to pass writes straight to disk instead of holding them in

@@ -41,9 +41,7 @@ namespace Launcher
                 LogService.Instance.Warning("Error occured while retrieving HDD serial: " + ex.Message);
             }
 
-            string hwString = Environment.MachineName + Environment.UserName + HDid;
-
-            return hwString;
+            return Environment.MachineName + Environment.UserName + HDid;
         }
 
         public static ManagementObjectSearcher GetSearcher(string device)

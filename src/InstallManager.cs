@@ -65,7 +65,7 @@ namespace Launcher
         {
             State = InstallerState.Preparing;
             cancellationTokenSource = new CancellationTokenSource();
-            var tsk = Task.Run(async () =>
+            Task.Run(async () =>
             {
                 try
                 {
@@ -406,9 +406,9 @@ namespace Launcher
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
-        public void Hashing(HashingProgress obj)
+        public void Hashing(HashingProgress progress)
         {
-            PercentDone = ((double)(validated + obj.Position) / (double)uncompressedSize * 50d) + 50d;
+            PercentDone = ((double)(validated + progress.Position) / (double)uncompressedSize * 50d) + 50d;
         }
 
         void Archive_ExtractProgress(object sender, ExtractProgressEventArgs e)

@@ -37,11 +37,11 @@ namespace Launcher
         const int port = 80;
         static string hostname { get { return "node." + RestApi.BaseSiteURL; } }
 
-        CancellationTokenSource cancellationToken;
+        CancellationTokenSource cancellationTokenSource;
 
         public LoginListener()
         {
-            cancellationToken = new CancellationTokenSource();
+            cancellationTokenSource = new CancellationTokenSource();
             // The event and result are static, so a previous login's must not carry over.
             loginDone.Reset();
             loginResult = null;
@@ -53,7 +53,7 @@ namespace Launcher
         /// </summary>
         public void Cancel()
         {
-            cancellationToken.Cancel();
+            cancellationTokenSource.Cancel();
             loginDone.Set();
         }
 
@@ -66,10 +66,10 @@ namespace Launcher
 
             try
             {
-                await webSocket.ConnectAsync(new Uri("wss://" + hostname + "/ws"), cancellationToken.Token);
+                await webSocket.ConnectAsync(new Uri("wss://" + hostname + "/ws"), cancellationTokenSource.Token);
                 // The first message is expected to be JSON holding connection_id, which is echoed
                 // back and also put in the login URL.
-                socketRecieved = await ReceiveText(webSocket, buffer, cancellationToken.Token);
+                socketRecieved = await ReceiveText(webSocket, buffer, cancellationTokenSource.Token);
                 socketResponse = JsonConvert.DeserializeObject(socketRecieved);
 
                 NodeRequest rs = new()
@@ -81,13 +81,13 @@ namespace Launcher
                 };
 
                 ArraySegment<byte> encode = new(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(rs)));
-                await webSocket.SendAsync(encode, WebSocketMessageType.Text, true, cancellationToken.Token);
+                await webSocket.SendAsync(encode, WebSocketMessageType.Text, true, cancellationTokenSource.Token);
             }
             catch (Exception ex)
             {
                 // Cancel has already set loginDone, so returning here shows no error to a user who
                 // backed out.
-                if (cancellationToken.IsCancellationRequested)
+                if (cancellationTokenSource.IsCancellationRequested)
                     return; //we've canceled
                 LogService.Instance.Warning("Error connecting wss://" + hostname + "/ws" +
                                             ":\n\n" + ex.Message);
@@ -105,11 +105,11 @@ namespace Launcher
                 //await response from the socket now
                 try
                 {
-                    socketRecieved = await ReceiveText(webSocket, buffer, cancellationToken.Token);
+                    socketRecieved = await ReceiveText(webSocket, buffer, cancellationTokenSource.Token);
                 }
                 catch (Exception ex)
                 {
-                    if (cancellationToken.IsCancellationRequested)
+                    if (cancellationTokenSource.IsCancellationRequested)
                         return; //we've canceled
 
                     LogService.Instance.Warning("Error recieving data from websocket: " + ex.Message);
@@ -118,13 +118,11 @@ namespace Launcher
                     return;
                 }
 
-                string socketLogin = socketRecieved;
-
                 try
                 {
                     // A parse failure is only logged; loginDone is still set below, leaving
                     // loginResult null for the waiter.
-                    loginResult = JsonConvert.DeserializeObject<LoginResponse2>(socketLogin);
+                    loginResult = JsonConvert.DeserializeObject<LoginResponse2>(socketRecieved);
                     loginDone.Set();
                 }
                 catch (Exception ex)

@@ -465,7 +465,7 @@ namespace Launcher
                     return false;
                 }
 
-                string destPath = Properties.Resources.Error_FreeSpace;
+                string freeSpaceErrorFormat = Properties.Resources.Error_FreeSpace;
                 LogService.Instance.Info($"Game folder is {InstallFolder}");
                 LogService.Instance.Info(
                     $"Free space is {FormatUtils.FileSizeToString(GetFreeSpace(InstallFolder))}");
@@ -474,17 +474,17 @@ namespace Launcher
 
                 // The space needed is the extracted size of the downloaded components, not their
                 // download size.
-                long cl = InstallManager.Instance.GetExtractedSize(UpdateProcess);
+                long extractedSize = InstallManager.Instance.GetExtractedSize(UpdateProcess);
 
                 // Example: 5 GB free minus 7 GB extracted size gives -2 GB, and the user is asked
                 // to free 2 GB or cancel. Retry re-reads free space, and the loop continues until
                 // the remainder is not negative or the user cancels.
-                long freeSpaceRemaining = GetFreeSpace(InstallFolder) - cl;
+                long freeSpaceRemaining = GetFreeSpace(InstallFolder) - extractedSize;
                 while (success && freeSpaceRemaining < 0)
                 {
                     if (freeSpaceRemaining < 0)
                     {
-                        LogService.Instance.Warning(string.Format(destPath,
+                        LogService.Instance.Warning(string.Format(freeSpaceErrorFormat,
                             FormatUtils.FileSizeToString(Math.Abs(freeSpaceRemaining)),
                             Path.GetPathRoot(Settings.InstallersFolder)));
                         success = QuestionBox.ShowLocalized("querydialog.Attention", "Error.FreeSpace",
@@ -500,7 +500,7 @@ namespace Launcher
                         return false;
                     }
 
-                    freeSpaceRemaining = GetFreeSpace(InstallFolder) - cl;
+                    freeSpaceRemaining = GetFreeSpace(InstallFolder) - extractedSize;
                 }
 
                 State = ProductState.Installing;
@@ -638,9 +638,9 @@ namespace Launcher
                 }
             }
 
-            var procesesToKillCount = Process.GetProcesses().Where(p => p.ProcessName == name);
+            var remainingProcesses = Process.GetProcesses().Where(p => p.ProcessName == name);
             LogService.Instance.Info($"Automatic kill process for '{project.name}'");
-            int count = procesesToKillCount.Count();
+            int count = remainingProcesses.Count();
             return count == 0;
         }
 
@@ -1342,13 +1342,13 @@ namespace Launcher
                 List<SystemSettings> s = await RestApi.API.GetSystemSettings(Id);
                 SystemSettings = s.FirstOrDefault();
 
-                int version = (Environment.Is64BitOperatingSystem) ? 64 : 32;
+                int osBitness = (Environment.Is64BitOperatingSystem) ? 64 : 32;
                 System.Version osVersion = Environment.OSVersion.Version;
 
                 if (SystemSettings?.sys_req == null)
                     return false;
 
-                return ((SystemSettings.sys_req.compatible_cpu.Count == 0 || SystemSettings.sys_req.compatible_cpu.Contains(version)) && (SystemSettings.sys_req.compatible_os.Count==0 || SystemSettings.sys_req.compatible_os.Contains($"{osVersion.Major}.{osVersion.Minor}")));
+                return ((SystemSettings.sys_req.compatible_cpu.Count == 0 || SystemSettings.sys_req.compatible_cpu.Contains(osBitness)) && (SystemSettings.sys_req.compatible_os.Count==0 || SystemSettings.sys_req.compatible_os.Contains($"{osVersion.Major}.{osVersion.Minor}")));
             }
             catch (Exception e)
             {
@@ -1380,35 +1380,35 @@ namespace Launcher
 				State = ProductState.Validating;
                 PercentDone = 0;
 
-                var materialVersion = (await RestApi.API.GetComponentsVersion(ProductData.Id, ProductData.Build - 1))?
+                var installedBuild = (await RestApi.API.GetComponentsVersion(ProductData.Id, ProductData.Build - 1))?
                     .FirstOrDefault(f => f.id == ProductData.Build)?
                     .builds?
                     .FirstOrDefault();
 
-                if (materialVersion == null)
+                if (installedBuild == null)
                 {
                     LogService.Instance.Warning("Failed to get current build");
                     MessageBox.ShowLocalized("Error.ValidationNoConnection");
                     return;
                 }
 
-                var currentBuild = await RestApi.API.GetComponentBuildItem( materialVersion.build_id);
+                var currentBuild = await RestApi.API.GetComponentBuildItem( installedBuild.build_id);
 
                 if (currentBuild == null)
                 {
-                    LogService.Instance.Warning($"Failed to get build item by id:[{materialVersion.build_id}]");
+                    LogService.Instance.Warning($"Failed to get build item by id:[{installedBuild.build_id}]");
                     MessageBox.ShowLocalized("Error.ValidationNoConnection");
                     return;
                 }
 
-                var fileDeposit = (await RestApi.API.GetComponentBuildDistrib(materialVersion.guid, materialVersion.build_id))?
+                var fileDeposit = (await RestApi.API.GetComponentBuildDistrib(installedBuild.guid, installedBuild.build_id))?
                                   .distrib.Where(d => d.Type == DistributionType.PatchDelivery)
                                   .SelectMany(d => d.resources)
                                   .FirstOrDefault(r => r.Type == ResourceType.cdn);
 
                 if (fileDeposit == null)
                 {
-                    LogService.Instance.Warning($"No file deposit found for guid:[{materialVersion.guid}], id:[{materialVersion.build_id}]");
+                    LogService.Instance.Warning($"No file deposit found for guid:[{installedBuild.guid}], id:[{installedBuild.build_id}]");
                     MessageBox.ShowLocalized("Error.ValidationCannotRestore");
                     return;
                 }
@@ -1476,7 +1476,7 @@ namespace Launcher
 
                 var downloadSuccess = false;
 
-                string destPathStr = Properties.Resources.Error_FreeSpace;
+                string freeSpaceErrorFormat = Properties.Resources.Error_FreeSpace;
                 bool success = true;
 
                 // Same retry loop as for installs, but the space needed is only the size of this
@@ -1487,7 +1487,7 @@ namespace Launcher
                 {
                     if (freeSpaceRemaining < 0)
                     {
-                        LogService.Instance.Warning(string.Format(destPathStr, FormatUtils.FileSizeToString(Math.Abs(freeSpaceRemaining)),
+                        LogService.Instance.Warning(string.Format(freeSpaceErrorFormat, FormatUtils.FileSizeToString(Math.Abs(freeSpaceRemaining)),
                                                                  Path.GetPathRoot(Settings.InstallersFolder)));
                         success = QuestionBox.ShowLocalized("querydialog.Attention", "Error.FreeSpace", "querydialog.Retry", "querydialog.Cancel",
                             FormatUtils.FileSizeToString(Math.Abs(freeSpaceRemaining)), Path.GetPathRoot(Settings.InstallersFolder));

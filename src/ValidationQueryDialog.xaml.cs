@@ -67,7 +67,7 @@ namespace Launcher
         /// </summary>
         public static bool Show(Product product)
         {
-            var reg = new ValidationQueryDialog(product);
+            var dialog = new ValidationQueryDialog(product);
             // SingleOrDefault throws if more than one window reports IsActive, so this relies on
             // at most one active window.
             var wnd = Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive);
@@ -75,13 +75,13 @@ namespace Launcher
             DoubleAnimation blurAnim = null;
             if (wnd != null)
             {
-                reg.Owner = wnd;
+                dialog.Owner = wnd;
 
                 blurAnim = new DoubleAnimation(15, TimeSpan.FromMilliseconds(250));
                 blur.BeginAnimation(BlurEffect.RadiusProperty, blurAnim);
-                reg.Owner.Effect = blur;
+                dialog.Owner.Effect = blur;
             }
-            reg.ShowDialog();
+            dialog.ShowDialog();
             // The owner keeps the blur effect after the dialog closes; it is only animated down to
             // radius 1, not removed.
             if (wnd != null)
@@ -89,7 +89,7 @@ namespace Launcher
                 blurAnim = new DoubleAnimation(1, TimeSpan.FromMilliseconds(250));
                 blur.BeginAnimation(BlurEffect.RadiusProperty, blurAnim);
             }
-            return reg.DialogResult == true;
+            return dialog.DialogResult == true;
         }
 
         /// <summary>

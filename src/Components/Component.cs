@@ -199,15 +199,15 @@ namespace Launcher.Components
             if (buildItem == null)
                 return false;
 
-            var buildd = await RestApi.API.GetComponentBuildDistrib(GUID, Build);
+            var distribResponse = await RestApi.API.GetComponentBuildDistrib(GUID, Build);
 
-            if (buildd == null)
+            if (distribResponse == null)
                 return false;
 
-            if (buildd.distrib.Count == 0)
+            if (distribResponse.distrib.Count == 0)
                 return false;
 
-            buildDistrib = SelectProperDistrib(buildd.distrib);
+            buildDistrib = SelectProperDistrib(distribResponse.distrib);
 
             if (buildDistrib == null)
                 return false;

@@ -20,13 +20,13 @@ namespace Launcher.Converters
                 return default;
             }
 
-            List<object> list = new List<object>();
+            List<object> formatArgs = new List<object>();
             for (int i = 1; i < values.Length; i++)
             {
-                list.Add(values?.ElementAtOrDefault(i));
+                formatArgs.Add(values?.ElementAtOrDefault(i));
             }
 
-            return string.Format(format, list.ToArray());
+            return string.Format(format, formatArgs.ToArray());
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)

@@ -5,7 +5,7 @@ namespace Launcher.Theme
 {
     public partial class CheckBoxWithToolTip : UserControl
     {
-        public static readonly DependencyProperty TextProperty = DependencyProperty.Register("CheckBoxContent", typeof(string), typeof(CheckBoxWithToolTip), new PropertyMetadata(""));
+        public static readonly DependencyProperty CheckBoxContentProperty = DependencyProperty.Register("CheckBoxContent", typeof(string), typeof(CheckBoxWithToolTip), new PropertyMetadata(""));
         public static readonly DependencyProperty TextToolTipProperty = DependencyProperty.Register("TextToolTip", typeof(string), typeof(CheckBoxWithToolTip), new PropertyMetadata(""));
         public static readonly DependencyProperty IsCheckedProperty = DependencyProperty.Register("IsChecked", typeof(bool?), typeof(CheckBoxWithToolTip), new FrameworkPropertyMetadata(false));
 
@@ -16,8 +16,8 @@ namespace Launcher.Theme
 
         public string CheckBoxContent
         {
-            get => (string)GetValue(TextProperty);
-            set => SetValue(TextProperty, value);
+            get => (string)GetValue(CheckBoxContentProperty);
+            set => SetValue(CheckBoxContentProperty, value);
         }
 
         public string TextToolTip

@@ -254,9 +254,8 @@ namespace Launcher.ViewModels
 
         public AsyncDelegateCommand<Product> RunProductDefaultCommand { get; }
 
-        private static async Task RunProductDefault(Product parameter)
+        private static async Task RunProductDefault(Product product)
         {
-            var product = parameter;
             if (product == null)
             {
                 return;
