@@ -143,7 +143,7 @@ namespace Launcher
             {
                 if (window is MainWindow)
                 {
-                    (window as MainWindow).ShowInTaskbar = true;
+                    window.ShowInTaskbar = true;
                 }
 
                 window.Show();

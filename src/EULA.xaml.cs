@@ -87,12 +87,12 @@ namespace Launcher
             // Buttons are matched by their Tag string, such as "en".
             foreach (var item in LanguageBar.Children)
             {
-                if (!(item is Button))
+                if (!(item is Button button))
                     return;
-                var available = Item.availableLang.FirstOrDefault(c => c == (item as Button).Tag as string);
+                var available = Item.availableLang.FirstOrDefault(c => c == button.Tag as string);
                 if (available == null)
                 {
-                    (item as Button).Visibility = Visibility.Collapsed;
+                    button.Visibility = Visibility.Collapsed;
                 }
             }
 
@@ -116,7 +116,7 @@ namespace Launcher
             }
             catch (Exception exception)
             {
-                LogService.Instance.Warning(string.Format("Error acquiring content for EULA {0} lang {1}", (object)Item.id, (object)Lang), nameof(GetEula));
+                LogService.Instance.Warning(string.Format("Error acquiring content for EULA {0} lang {1}", Item.id, Lang), nameof(GetEula));
                 MessageBox.ShowLocalized("Error.EULA", exception.Message);
             }
             NotifyPropertyChanged("EulaContent");
@@ -135,15 +135,15 @@ namespace Launcher
             }
             catch (Exception exception)
             {
-                LogService.Instance.Warning(string.Format("Error accepting EULA {0} lang {1}. Reason: {2}", (object)Item.id, (object)EulaContent?.lang, (object)exception.Message), nameof(Accept_click));
+                LogService.Instance.Warning(string.Format("Error accepting EULA {0} lang {1}. Reason: {2}", Item.id, EulaContent?.lang, exception.Message), nameof(Accept_click));
                 MessageBox.ShowLocalized("Error.EULA", exception.Message);
             }
             // A null response means the request threw. The dialog then reports false, just as a
             // refusal from the server does.
             if (response != null)
-                this.DialogResult = new bool?(response.result);
+                this.DialogResult = response.result;
             else
-                this.DialogResult = new bool?(false);
+                this.DialogResult = false;
             this.Close();
         }
 
@@ -155,11 +155,11 @@ namespace Launcher
             }
             catch (Exception exception)
             {
-                LogService.Instance.Warning(string.Format("Error declining EULA {0} lang {1}. Reason: {2}", (object)Item.id, (object)EulaContent?.lang, (object)exception.Message), nameof(Decline_click));
+                LogService.Instance.Warning(string.Format("Error declining EULA {0} lang {1}. Reason: {2}", Item.id, EulaContent?.lang, exception.Message), nameof(Decline_click));
                 MessageBox.ShowLocalized("Error.EULA", exception.Message);
             }
             // Declining always returns false, whether or not the server call succeeded.
-            this.DialogResult = new bool?(false);
+            this.DialogResult = false;
             this.Close();
         }
 
@@ -173,7 +173,7 @@ namespace Launcher
         {
             if (e.Key != Key.Escape)
                 return;
-            this.DialogResult = new bool?(false);
+            this.DialogResult = false;
             this.Close();
         }
 

@@ -14,7 +14,7 @@ namespace Launcher
             if (FileSize < 1024)
                 return FileSize.ToString("# " + Properties.Resources.common_FILESIZE_B);
             if (FileSize < 1048576)
-                return ((double)FileSize / 1024.0).ToString("0.# " + Properties.Resources.common_FILESIZE_KB);
+                return (FileSize / 1024.0).ToString("0.# " + Properties.Resources.common_FILESIZE_KB);
             // Integer division drops the leftover bytes first. For example, 1572864 becomes 1536 /
             // 1024.0 = 1.5.
             if (FileSize < 1073741824)

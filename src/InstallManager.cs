@@ -138,7 +138,7 @@ namespace Launcher
                         return false;
                     }
 
-                    if (!await Task<bool>.Run(() =>
+                    if (!await Task.Run(() =>
                     {
                         State = InstallerState.Installing;
                         string FullArchiveName = Path.Combine(Settings.InstallersFolder, component.FileName + ".zip");
@@ -151,7 +151,7 @@ namespace Launcher
                         {
                             using (ZipFile Archive = ZipFile.Read(FullArchiveName))
                             {
-                                Archive.ExtractProgress += new EventHandler<ExtractProgressEventArgs>(Archive_ExtractProgress);
+                                Archive.ExtractProgress += Archive_ExtractProgress;
                                 uncompressedSize = Archive.Entries.Sum(e => e.UncompressedSize);
                                 LogService.Instance.Info("Begin extraction to " + InstallFolder + "...");
                                 foreach (var entr in Archive.Entries)
@@ -275,7 +275,7 @@ namespace Launcher
                         return false;
                     }
                     
-                    if (!await Task<bool>.Run(() =>
+                    if (!await Task.Run(() =>
                     {
                         string FullArchiveName = Path.Combine(Settings.InstallersFolder, component.FileName + ".zip");
                         if (!File.Exists(FullArchiveName))
@@ -302,7 +302,7 @@ namespace Launcher
                             using (ZipFile Archive = ZipFile.Read(FullArchiveName))
                             {
                                 LogService.Instance.Info("Begin extraction to " + InstallFolder + "...");
-                                Archive.ExtractProgress += new EventHandler<ExtractProgressEventArgs>(Archive_ExtractProgress);
+                                Archive.ExtractProgress += Archive_ExtractProgress;
                                 uncompressedSize = Archive.Entries.Sum(e => e.UncompressedSize);
                                 Archive.ExtractAll(InstallFolder, ExtractExistingFileAction.OverwriteSilently);
                                 LogService.Instance.Info("Extraction finished");
@@ -408,7 +408,7 @@ namespace Launcher
 
         public void Hashing(HashingProgress progress)
         {
-            PercentDone = ((double)(validated + progress.Position) / (double)uncompressedSize * 50d) + 50d;
+            PercentDone = ((double)(validated + progress.Position) / uncompressedSize * 50d) + 50d;
         }
 
         void Archive_ExtractProgress(object sender, ExtractProgressEventArgs e)
@@ -421,7 +421,7 @@ namespace Launcher
 
             if (e.EventType == ZipProgressEventType.Extracting_EntryBytesWritten)
             {
-                PercentDone = ((double)(extracted + e.BytesTransferred) / (double)uncompressedSize) * 50d;
+                PercentDone = ((double)(extracted + e.BytesTransferred) / uncompressedSize) * 50d;
             }
 
             if (e.EventType == ZipProgressEventType.Extracting_BeforeExtractEntry)

@@ -80,7 +80,7 @@ namespace Launcher
             // Анализ строки запуска
             if (Environment.GetCommandLineArgs().Length > 2 && Environment.GetCommandLineArgs()[1] == "-region")
             {
-                ((API.Base.CustomAPI)RestApi.API).Domain = Environment.GetCommandLineArgs()[2];
+                RestApi.API.Domain = Environment.GetCommandLineArgs()[2];
             }
 
             // Здоровье лаунчера
@@ -175,7 +175,7 @@ namespace Launcher
                 var args = Login.Text.Split(':');
                 if (args.Length == 2)
                 {
-                    ((API.Base.CustomAPI)RestApi.API).Domain = args[0];
+                    RestApi.API.Domain = args[0];
                     Login.Text = args[1];
                 }
             }

@@ -48,7 +48,7 @@ namespace Launcher
 			{
 				if (browser == null)
 				{
-					LogService.Instance.Warning("No Internet Connection", "SetSilent", @"D:\Web\web\Tools\Launcher\Launcher\Windows\MainWindow.xaml.cs", 59);
+					LogService.Instance.Warning("No Internet Connection");
 					MessageBox.Show("No Internet Connection");
 					return;
                 }
@@ -398,7 +398,7 @@ namespace Launcher
             }
             catch (Exception ex)
             {
-                LogService.Instance.Warning("Error Installing " + updateItem.Name + ": " + ex.Message, "Update_Click", @"D:\Web\web\Tools\Launcher\Launcher\Windows\MainWindow.xaml.cs", 390);
+                LogService.Instance.Warning("Error Installing " + updateItem.Name + ": " + ex.Message);
 
                 MessageBox.ShowLocalized("Error.Downloading");
             }
@@ -599,8 +599,8 @@ namespace Launcher
         {
             // The menu Header carries the StartSettings; a Header of another type passes null to
             // Run.
-            if (sender is MenuItem && (sender as MenuItem).Header != null)
-                await ProductsList.Instance.SelectedItem.Run((sender as MenuItem).Header as StartSettings);
+            if (sender is MenuItem menuItem && menuItem.Header != null)
+                await ProductsList.Instance.SelectedItem.Run(menuItem.Header as StartSettings);
         }
 
         private void Details_Click(object sender, RoutedEventArgs e)
@@ -618,7 +618,7 @@ namespace Launcher
                 }
                 catch(Exception ex)
                 {
-                    LogService.Instance.Warning("Error opening details for " + ProductsList.Instance.SelectedItem.Name + ": " + ex.Message, "Details_Click", @"D:\Web\web\Tools\Launcher\Launcher\Windows\MainWindow.xaml.cs", 639);
+                    LogService.Instance.Warning("Error opening details for " + ProductsList.Instance.SelectedItem.Name + ": " + ex.Message);
 
                     MessageBox.ShowLocalized("Error.Requesting");
                 }
@@ -635,7 +635,6 @@ namespace Launcher
 
         private void GamePanel_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            int selectedIndex = GamePanel.SelectedIndex;
         }
 
         private void RunVariations_Click(object sender, RoutedEventArgs e)

@@ -986,7 +986,7 @@ namespace Launcher
                 GameProcess.StartInfo = startInfo;
                 // EnableRaisingEvents must be set before Start for Exited to fire.
                 GameProcess.EnableRaisingEvents = true;
-                GameProcess.Exited += new System.EventHandler(Proc_Exited);
+                GameProcess.Exited += Proc_Exited;
                 GameProcess.Start();
 
                 IsRunning = true;

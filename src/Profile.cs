@@ -229,7 +229,7 @@ namespace Launcher
                 // to disk.
                 LongTermToken = response.l_token;
                 AccessToken = response.sid;
-                ((CustomAPI)RestApi.API).AccessToken = AccessToken;
+                RestApi.API.AccessToken = AccessToken;
                 RestApi.API.LongTermToken = LongTermToken;
                 
                 return response;
@@ -238,12 +238,11 @@ namespace Launcher
             {
                 Core.Logger.LogService.Instance.Warning(e.Message);
 
-                if (e is APIException)
+                if (e is APIException apiException)
                 {
-                    var logEx = (APIException)e;
                     // Status 615 is treated as wrong credentials; every other API status is
                     // treated as no connection.
-                    if (logEx.StatusCode == 615)
+                    if (apiException.StatusCode == 615)
                     {
                         Status = ProfileStatus.WrongCredentials;
 
@@ -253,7 +252,7 @@ namespace Launcher
                         Status = ProfileStatus.NoConnection;
                     }
                     // стата
-                    RestApi.API.StatLogin(Settings.Instance.ApplicationVersion, Profile.Instance.Id, StatLoginReason.unknow, logEx.StatusCode);
+                    RestApi.API.StatLogin(Settings.Instance.ApplicationVersion, Profile.Instance.Id, StatLoginReason.unknow, apiException.StatusCode);
                     // The statistics call passes Profile.Instance.Id, which is 0 if user info has
                     // not been loaded.
                     return null;
@@ -310,7 +309,7 @@ namespace Launcher
                     LongTermToken = response.l_token;
                     AccessToken = response.sid;
                     RestApi.API.LongTermToken = longTermToken;
-                    ((CustomAPI)RestApi.API).AccessToken = AccessToken;
+                    RestApi.API.AccessToken = AccessToken;
 
                     return true;
                 }
@@ -386,7 +385,7 @@ namespace Launcher
         void LoginInternal(LoginResponse2 response) {
             LongTermToken = response.l_token;
             AccessToken = response.sid;
-            ((CustomAPI)RestApi.API).AccessToken = AccessToken;
+            RestApi.API.AccessToken = AccessToken;
             RestApi.API.LongTermToken = LongTermToken;
         }
 

@@ -17,13 +17,10 @@ namespace Launcher.Converters
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (value == null
-                || !(value is ProjectComponents))
+            if (!(value is ProjectComponents components))
             {
                 return default;
             }
-
-            ProjectComponents components = value as ProjectComponents;
 
             // For the first 30 seconds the speed is still settling, so "calculating" is shown.
             // After that, a speed below 100 KB/s gives "unknown" instead of an unreliable
@@ -32,7 +29,7 @@ namespace Launcher.Converters
                 ? Resources.ResourceManager.GetString("ProgressBar.Calculating")
                 : components.DownloadSpeed < SPEED_LOW_LIMIT
                     ? Resources.ResourceManager.GetString("ProgressBar.Unknown")
-                    : (object)FormatUtils.RemainingTimeToString(components.TimeRemaining);
+                    : FormatUtils.RemainingTimeToString(components.TimeRemaining);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
