@@ -20,13 +20,13 @@ namespace Launcher.Converters
                 return default;
             }
 
-            List<object> formatArgs = new List<object>();
+            List<object> list = new List<object>();
             for (int i = 1; i < values.Length; i++)
             {
-                formatArgs.Add(values?.ElementAtOrDefault(i));
+                list.Add(values?.ElementAtOrDefault(i));
             }
 
-            return string.Format(format, formatArgs.ToArray());
+            return string.Format(format, list.ToArray());
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
